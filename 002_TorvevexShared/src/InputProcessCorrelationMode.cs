@@ -1,0 +1,7 @@
+namespace Torvevex.Shared;
+
+public enum InputProcessCorrelationMode
+{
+    InjectedInput,
+    AutomationTiming
+}

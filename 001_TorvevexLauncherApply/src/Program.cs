@@ -20,19 +20,7 @@ internal static class Program
             break;
         }
 
-        // Nothing staged means nothing to apply, so this counts as success.
-        if (!PendingLauncherUpdate.HasStagedLauncher(installRoot))
-            return 0;
-
-        var deadline = DateTime.UtcNow.AddMinutes(10);
-        while (DateTime.UtcNow < deadline)
-        {
-            if (PendingLauncherUpdate.TryApplyWhenLauncherNotRunning(installRoot))
-                return 0;
-            await Task.Delay(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
-        }
-
         // Exit code 1 means the ten-minute wait ran out while the update was still unapplied.
-        return 1;
+        return await PendingLauncherUpdate.ApplyWhenLauncherClosedAsync(installRoot).ConfigureAwait(false) ? 0 : 1;
     }
 }

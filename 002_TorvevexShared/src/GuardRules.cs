@@ -40,9 +40,9 @@ public sealed class GuardRules
                 "gamebar.exe",
                 "gamebarftserver.exe",
                 "medal.exe",
-                "nittolegendsbeta.exe",
-                "nittolegendsclient-standard.exe",
-                "nittolegendsclient-stabilized.exe",
+                "torvevexlegendsbeta.exe",
+                "torvevexlegendsclient-standard.exe",
+                "torvevexlegendsclient-stabilized.exe",
                 "lanvovia.exe",
                 // Browsers / updaters
                 "brave.exe",
@@ -239,7 +239,7 @@ public sealed class GuardRules
     /// Checks run in order (process name, exact module, module prefix, path fragment), and the
     /// first hit wins. A null or blank argument just skips the checks that need it.
     /// </summary>
-    public bool IsBenign(string processName, string processPath, string? moduleName = null)
+    public bool IsBenign(string processName, string? processPath = null, string? moduleName = null)
     {
         var name = Normalize(processName);
         var path = Normalize(processPath);

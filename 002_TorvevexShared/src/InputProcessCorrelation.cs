@@ -488,8 +488,8 @@ public static class GuardInjectProcessSnapshot
         }
 
         // The two exact names are already covered by the Contains check; either form matches.
-        return name.Contains("nittolegends", StringComparison.Ordinal)
-               || name is "nittolegendsclient-standard" or "nittolegendsclient-stabilized";
+        return name.Contains("torvevexlegends", StringComparison.Ordinal)
+               || name is "torvevexlegendsclient-standard" or "torvevexlegendsclient-stabilized";
     }
 
     private static bool IsUserInstalledPath(string? path)

@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Text.Json;
+using System.Threading.Tasks;
 
 namespace Torvevex.Shared
 {
@@ -12,11 +14,15 @@ namespace Torvevex.Shared
     public static class PendingLauncherUpdate
     {
         /// <summary>
-        /// Taken from the running executable's name, so a renamed launcher stages and replaces a
-        /// file of its own name; the literal is used only when the process path is unavailable.
+        /// In the launcher itself, the running executable's name, so a renamed launcher stages and
+        /// replaces a file of its own name. Every other program (the apply tool, the guard) runs
+        /// under its own name, so it uses the launcher's shipped name, as does the launcher when
+        /// the process path is unavailable.
         /// </summary>
         public static string LauncherFileName =>
-            Path.GetFileName(Environment.ProcessPath ?? "TorvevexLegendsBeta.exe");
+            Assembly.GetEntryAssembly()?.GetName().Name == "TorvevexLegendsBeta"
+                ? Path.GetFileName(Environment.ProcessPath ?? "TorvevexLegendsBeta.exe")
+                : "TorvevexLegendsBeta.exe";
 
         public static bool IsLauncherFileName(string? fileName)
         {
@@ -143,6 +149,33 @@ namespace Torvevex.Shared
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// The apply tool's wait, shared with the guard's "--apply-pending-launcher" mode: tries
+        /// the swap every second for up to ten minutes, until the launcher has closed. False means
+        /// the wait ran out while the update was still unapplied.
+        /// </summary>
+        public static async Task<bool> ApplyWhenLauncherClosedAsync(string installRoot)
+        {
+            // Nothing staged means nothing to apply, so this counts as success.
+            if (!HasStagedLauncher(installRoot))
+            {
+                return true;
+            }
+
+            var deadline = DateTime.UtcNow.AddMinutes(10);
+            while (DateTime.UtcNow < deadline)
+            {
+                if (TryApplyWhenLauncherNotRunning(installRoot))
+                {
+                    return true;
+                }
+
+                await Task.Delay(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
+            }
+
+            return false;
         }
 
         /// <summary>

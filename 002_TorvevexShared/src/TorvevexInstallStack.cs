@@ -11,11 +11,11 @@ public static class TorvevexInstallStack
     /// </summary>
     private static readonly HashSet<string> KnownProcessNames = new(StringComparer.OrdinalIgnoreCase)
     {
-        "nittolegendsbeta",
-        "nittolegendsclient-standard",
-        "nittolegendsclient-stabilized",
+        "torvevexlegendsbeta",
+        "torvevexlegendsclient-standard",
+        "torvevexlegendsclient-stabilized",
         "lanvovia",
-        "nittolauncherapply"
+        "torvevexlauncherapply"
     };
 
     public static bool IsKnownProcessName(string? processName)

@@ -4,6 +4,49 @@ using Torvevex.Shared;
 
 namespace LanvoVia;
 
+internal static class Program
+{
+    /// <summary>
+    /// Ctrl+C and the end of the process cancel the worker, and a cancelled run ends with 0.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    private static async Task<int> Main(string[] args)
+    {
+        var options = GuardOptions.Parse(args);
+        // GuardProcess starts the guard so when TorvevexLauncherApply.exe is missing.
+        if (options.ApplyPendingLauncherOnly)
+        {
+            return await PendingLauncherUpdate.ApplyWhenLauncherClosedAsync(options.InstallRoot).ConfigureAwait(false) ? 0 : 1;
+        }
+
+        var config = ClientConfig.LoadOrCreate(options.InstallRoot);
+        if (!string.IsNullOrWhiteSpace(options.ApiBaseUrl))
+        {
+            config.ApiBaseUrl = options.ApiBaseUrl;
+        }
+
+        var cts = new CancellationTokenSource();
+        Console.CancelKeyPress += (_, e) =>
+        {
+            e.Cancel = true;
+            cts.Cancel();
+        };
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => cts.Cancel();
+        using var http = new HttpClient();
+        try
+        {
+            var rules = await GuardRules.LoadAsync(http, config.ApiBaseUrl, cts.Token).ConfigureAwait(false);
+            var api = new ApiClient(http, config, options.InstallRoot);
+            await new GuardWorker(config, options, api, rules).RunAsync(cts.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+
+        return 0;
+    }
+}
+
 internal sealed class GuardOptions
 {
     public string InstallRoot { get; init; } = TorvevexPaths.InstallRoot();

@@ -8,6 +8,8 @@ internal static class ApplicationConfiguration
         // Use GDI+ text rendering defaults off so labels draw with GDI like native controls.
         Application.SetCompatibleTextRenderingDefault(false);
 
+#if NETCOREAPP
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }

@@ -42,9 +42,9 @@ internal static class LauncherUiTheme
         button.MouseLeave += (_, _) => button.BackColor = Accent;
     }
 
-    public static void StyleMutedLabel(Label label, bool muted = false)
+    public static void StyleMutedLabel(Label label, bool isMuted = false)
     {
-        label.ForeColor = muted ? TextMuted : TextPrimary;
+        label.ForeColor = isMuted ? TextMuted : TextPrimary;
         label.BackColor = Color.Transparent;
     }
 

@@ -380,8 +380,8 @@ public sealed class LauncherWorkflow
                 }
 
                 _status($"Update for {targetName} will apply after you close Torvevex Guard and restart the launcher.");
-                _updateFileIndex++;
                 ReportFileDownloadProgress(1);
+                _updateFileIndex++;
                 continue;
             }
 
@@ -420,20 +420,20 @@ public sealed class LauncherWorkflow
                 if (IsLocalFileCurrent(_installRoot, targetName, file.Sha256))
                 {
                     _status($"{targetName} updated.");
-                    _updateFileIndex++;
                     ReportFileDownloadProgress(1);
+                    _updateFileIndex++;
                     continue;
                 }
 
                 _status($"{targetName} downloaded — finishing on close or next launch…");
-                _updateFileIndex++;
                 ReportFileDownloadProgress(1);
+                _updateFileIndex++;
                 continue;
             }
 
             _status($"{targetName} updated.");
-            _updateFileIndex++;
             ReportFileDownloadProgress(1);
+            _updateFileIndex++;
         }
 
         ReportProgress(null);

@@ -43,8 +43,9 @@ public sealed class LauncherWorkflow
 
         // Weights the current file's share into the whole batch. With 4 files, file index 2 and
         // the file half done, this gives (2 + 0.5) / 4 = 0.625. The clamp keeps one file's
-        // progress from pushing past its own slot.
-        var overall = (_updateFileIndex + Math.Clamp(fileFraction, 0, 1)) / _updateFileCount;
+        // progress from pushing past its own slot. Download progress arrives asynchronously, so a
+        // late report can come after the file was counted; the whole is the most it shows.
+        var overall = Math.Min(1, (_updateFileIndex + Math.Clamp(fileFraction, 0, 1)) / _updateFileCount);
         ReportProgress(overall);
     }
 

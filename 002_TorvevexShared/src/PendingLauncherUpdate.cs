@@ -86,9 +86,20 @@ namespace Torvevex.Shared
                 return false;
             }
 
-            // The staged file is this running process's own image; any failure to delete it
-            // propagates from here.
-            CleanupPendingArtifact(installRoot, LauncherFileName);
+            // The staged file is this running process's own image, which Windows will not delete
+            // while it runs. The delete is best-effort so the relaunch still happens; the leftover
+            // is applied again and removed by the relaunched launcher's start-up pass.
+            try
+            {
+                CleanupPendingArtifact(installRoot, LauncherFileName);
+            }
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
+            }
+
             RelaunchAndExit(installRoot, targetPath);
             return true;
         }

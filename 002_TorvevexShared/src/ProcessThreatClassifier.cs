@@ -204,9 +204,9 @@ public static class ProcessThreatClassifier
                 $"Process name or window title contains automation/cheat keywords.{titleNote}{vendorNote}");
         }
 
-        // A runtime under a user folder stops here at 65, so the runtime branch below only ever
-        // sees runtimes outside user folders that load automation libraries.
-        if (IsUserInstalledPath(path) && !IsWindowsSystemPath(path))
+        // A script runtime under a user folder is left to the runtime branch below, which grades
+        // it at 68; any other program there stops here at 65.
+        if (IsUserInstalledPath(path) && !IsWindowsSystemPath(path) && !IsScriptRuntimeName(name))
         {
             return Build(snapshot, "ac-unknown-user-program", "User-folder program", "high", 65, "process.suspicious", "unknown-user-program", "suspicious-process",
                 $"Executable under the user profile while the game was open — may be a custom bot or macro (name is not on any deny list).{titleNote}{vendorNote}");
@@ -388,8 +388,11 @@ public static class ProcessThreatClassifier
         !string.IsNullOrWhiteSpace(processPath)
         && processPath.Contains(fragment, StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>
+    /// Process names come without ".exe", so it is added before the names are compared.
+    /// </summary>
     private static bool IsScriptRuntimeName(string name) =>
-        name is "python.exe" or "pythonw.exe" or "py.exe" or "node.exe" or "pwsh.exe" or "powershell.exe" or "java.exe" or "dotnet.exe";
+        (name.EndsWith(".exe", StringComparison.Ordinal) ? name : name + ".exe") is "python.exe" or "pythonw.exe" or "py.exe" or "node.exe" or "pwsh.exe" or "powershell.exe" or "java.exe" or "dotnet.exe";
 
     /// <summary>
     /// Expects a path that is already lowercased.

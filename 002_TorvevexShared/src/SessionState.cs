@@ -99,11 +99,12 @@ public sealed class SessionState
 
         session.GameProcessId = 0;
         session.GameExecutable = "";
-        // The wrap key and nonce are cleared together with the PID, so they are tied to a single
-        // game run.
+        // The wrap key and nonce are cleared together with the PID, in the session and in the
+        // diagnostic file, so they are tied to a single game run.
         session.WrapKey = "";
         session.Nonce = "";
         Write(installRoot, session);
+        WriteDiagnosticData(installRoot, "");
     }
 
     /// <summary>

@@ -212,7 +212,17 @@ internal sealed class GuardWorker
 
             if (now >= nextScan)
             {
-                await ScanProcessesAsync(ct).ConfigureAwait(false);
+                // Best-effort like the heartbeat: a failed summary post or an unreadable game
+                // process ends this pass only, and the next scan runs on schedule.
+                try
+                {
+                    await ScanProcessesAsync(ct).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    Console.Error.WriteLine($"process scan failed: {ex.Message}");
+                }
+
                 nextScan = now.Add(scanInterval);
             }
 
@@ -508,8 +518,9 @@ internal sealed class GuardWorker
         var alwaysReportThreat = _config.GuardLocalScanProfileEnabled &&
                                  (isCustomToolInInstall || GuardProcessFilter.ShouldReportEveryScan(classification));
         // Outside the always-report cases, each pid is reported at most once for the life of the
-        // guard. Later scans of the same pid return Skipped.
-        if (!alwaysReportThreat && !_reportedPids.Add(process.Id))
+        // guard. A pid counts only once its report was sent or it was suppressed, so one skipped
+        // below or whose post failed is looked at again on the next scan.
+        if (!alwaysReportThreat && _reportedPids.Contains(process.Id))
         {
             return ProcessScanReportOutcome.Skipped;
         }
@@ -527,7 +538,9 @@ internal sealed class GuardWorker
         // is deduplicated separately.
         if (suppressBackgroundNoise)
         {
-            return await ReportObservedIfNewAsync(snapshot, classification, nearbyContext, ct).ConfigureAwait(false);
+            var observedOutcome = await ReportObservedIfNewAsync(snapshot, classification, nearbyContext, ct).ConfigureAwait(false);
+            _reportedPids.Add(process.Id);
+            return observedOutcome;
         }
 
         var alwaysReport = denylisted ||
@@ -549,6 +562,7 @@ internal sealed class GuardWorker
         }
 
         await _api.PostSuspiciousProcessAsync(_options.HwidHash, snapshot, classification, nearbyContext, ct).ConfigureAwait(false);
+        _reportedPids.Add(process.Id);
         return ProcessScanReportOutcome.Reported;
     }
 
@@ -564,14 +578,16 @@ internal sealed class GuardWorker
         }
 
         // Dedup key is name, path and classification key, compared case-insensitively. The same
-        // tool under a different pid is observed only once.
+        // tool under a different pid is observed only once, and a key counts once its post was
+        // sent.
         var key = $"{snapshot.ProcessName}|{snapshot.ProcessPath}|{classification.Key}";
-        if (!_observedProcessKeys.Add(key))
+        if (_observedProcessKeys.Contains(key))
         {
             return ProcessScanReportOutcome.Suppressed;
         }
 
         await _api.PostProcessObservedAsync(_options.HwidHash, snapshot, classification, nearbyContext, ct).ConfigureAwait(false);
+        _observedProcessKeys.Add(key);
         return ProcessScanReportOutcome.Observed;
     }
 }

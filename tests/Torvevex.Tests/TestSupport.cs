@@ -68,6 +68,9 @@ internal sealed class FakeServer : HttpMessageHandler
 
     public ConcurrentQueue<(string Path, string Body, string? Token)> Requests { get; } = new();
 
+    /// <summary>Requests to this path are kept and answered 503, as by a server that is down.</summary>
+    public string? FailingPath { get; set; }
+
     public FakeServer Json(string path, object value)
     {
         _routes[path] = () => new StringContent(JsonSerializer.Serialize(value, ClientConfig.JsonOptions()), Encoding.UTF8, "application/json");
@@ -97,6 +100,11 @@ internal sealed class FakeServer : HttpMessageHandler
         var token = request.Headers.TryGetValues("X-Attestation-Token", out var values) ? values.First() : null;
         var path = request.RequestUri!.AbsolutePath;
         Requests.Enqueue((path, body, token));
+        if (path == FailingPath)
+        {
+            return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
+        }
+
         return _routes.TryGetValue(path, out var content)
             ? new HttpResponseMessage(HttpStatusCode.OK) { Content = content() }
             : new HttpResponseMessage(HttpStatusCode.NoContent) { Content = new ByteArrayContent(Array.Empty<byte>()) };

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.Json;
 using LanvoVia;
 using Torvevex.Shared;
 
@@ -51,9 +52,40 @@ public sealed class GuardWorkerTests
         Assert.Contains(server.Requests, request => request.Path == "/guard/heartbeat" && request.Token == "token-1");
     }
 
-    private static GuardWorker Worker(TempInstallRoot root, FakeServer server)
+    [Fact]
+    public async Task ReportsThatFailedAreSentOnTheNextScanWhileTheGuardRunsOn()
     {
-        var config = new ClientConfig();
+        using var root = new TempInstallRoot();
+        using var self = Process.GetCurrentProcess();
+        SessionState.Write(root.Path, new SessionState { GameProcessId = self.Id });
+        var server = new FakeServer { FailingPath = "/guard/events" };
+        using var cts = new CancellationTokenSource();
+
+        var run = Worker(root, server, new ClientConfig { GuardScanSeconds = 15 }).RunAsync(cts.Token);
+        for (var i = 0; i < 400 && !run.IsCompleted && !server.EventTypes().Contains("process.scan-summary"); i++)
+        {
+            await Task.Delay(100);
+        }
+
+        server.FailingPath = null;
+        for (var i = 0; i < 400 && !run.IsCompleted && server.EventTypes().Count(type => type == "process.scan-summary") < 2; i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.False(run.IsCompleted);
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+        var reportsOfTheGame = server.Requests.Count(request => request.Path == "/guard/events"
+            && JsonDocument.Parse(request.Body).RootElement is var body
+            && body.GetProperty("eventType").GetString() == "process.suspicious"
+            && body.GetProperty("evidence").GetProperty("pid").GetInt32() == self.Id);
+        Assert.Equal(2, reportsOfTheGame);
+    }
+
+    private static GuardWorker Worker(TempInstallRoot root, FakeServer server, ClientConfig? config = null)
+    {
+        config ??= new ClientConfig();
         var options = new GuardOptions { InstallRoot = root.Path, HwidHash = "hwid" };
         return new GuardWorker(config, options, server.Client(config, root.Path), GuardRules.CreateDefault());
     }

@@ -124,7 +124,7 @@ public sealed class LauncherWorkflow
         // ProcessStartInfo.Environment only applies with UseShellExecute false.
         gameProcess.Environment["TORVEVEX_ATTEST_TOKEN"] = ver.AttestationToken;
         gameProcess.Environment["TORVEVEX_HWID_HASH"] = hwid;
-        var launched = Process.Start(gameProcess)
+        using var launched = Process.Start(gameProcess)
             ?? throw new InvalidOperationException("Failed to start the game client.");
         // The process id is recorded so later runs can find this client through SessionState.
         SessionState.BindGameProcess(_installRoot, launched.Id, gameExecutableFileName);
@@ -721,7 +721,7 @@ public sealed class LauncherWorkflow
         psi.ArgumentList.Add("--guard-build");
         psi.ArgumentList.Add(_config.GuardBuild?.ToString() ?? string.Empty);
 
-        var started = Process.Start(psi);
+        using var started = Process.Start(psi);
         if (started == null)
         {
             throw new InvalidOperationException("Failed to start Torvevex Guard process.");

@@ -11,11 +11,11 @@ base=$(cd "${1:-run}" && pwd)
 install="$base/install"
 mkdir -p "$install" "$base/content/updates" "$base/content/cache"
 
-for project in 001_TorvevexLauncherApply 003_LanvoVia 004_Launcher stubs/GameClient; do
+for project in Torvevex.LauncherApply LanvoVia Torvevex.Launcher stubs/GameClient; do
     dotnet build "$repo/$project" -c Release -nologo -v quiet
 done
 
-for part in 001_TorvevexLauncherApply 003_LanvoVia 004_Launcher; do
+for part in Torvevex.LauncherApply LanvoVia Torvevex.Launcher; do
     cp "$repo/$part"/bin/Release/net48/*.exe "$repo/$part"/bin/Release/net48/*.dll "$repo/$part"/bin/Release/net48/*.config "$install/"
 done
 

@@ -76,11 +76,11 @@ internal static class LauncherUiTheme
     }
 
     /// <summary>
-    /// Percent is a fraction from 0 to 1; null hides the bar.
+    /// The fraction runs from 0 to 1; null hides the bar.
     /// </summary>
-    public static void SetUpdateProgress(Panel track, Panel fill, double? percent)
+    public static void SetUpdateProgress(Panel track, Panel fill, double? fraction)
     {
-        if (percent is null)
+        if (fraction is null)
         {
             track.Visible = false;
             fill.Width = 0;
@@ -94,7 +94,7 @@ internal static class LauncherUiTheme
         if (width <= 0)
             width = Math.Max(0, track.Parent?.ClientSize.Width - 24 ?? 0);
 
-        var clamped = Math.Clamp(percent.Value, 0, 1);
+        var clamped = Math.Clamp(fraction.Value, 0, 1);
         // A nonzero width keeps at least 4 pixels showing; for example 300 pixels at 0.5 gives
         // 150, and at 0.001 gives 4.
         fill.Width = width <= 0 ? 0 : Math.Max(4, (int)Math.Round(width * clamped));

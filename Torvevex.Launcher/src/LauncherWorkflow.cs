@@ -93,18 +93,18 @@ public sealed class LauncherWorkflow
         await Task.Delay(1500, ct).ConfigureAwait(false);
 
         _status("Security check…");
-        var ver = await _api.AttestAsync(hwid, launcherSha, runtimeSha, guardSha, ct)
+        var attestation = await _api.AttestAsync(hwid, launcherSha, runtimeSha, guardSha, ct)
             .ConfigureAwait(false);
-        if (!ver.Accepted)
+        if (!attestation.Accepted)
         {
-            throw new InvalidOperationException($"Launcher security check failed: {ver.Message}");
+            throw new InvalidOperationException($"Launcher security check failed: {attestation.Message}");
         }
 
         // Any existing session file is kept, and its fields are overwritten. It is written before
         // the game starts, so the session already holds the token.
         var session = SessionState.TryRead(_installRoot) ?? new SessionState();
-        session.AttestationToken = ver.AttestationToken;
-        session.AttestationExpiresAt = ver.AttestationExpiresAt;
+        session.AttestationToken = attestation.AttestationToken;
+        session.AttestationExpiresAt = attestation.AttestationExpiresAt;
         session.HwidHash = hwid;
         session.ApiBaseUrl = _config.ApiBaseUrl;
         session.LauncherBuild = _config.LauncherBuild;
@@ -115,16 +115,16 @@ public sealed class LauncherWorkflow
         SessionState.Write(_installRoot, session);
 
         _status($"Starting {GameRuntimes.LabelFor(gameExecutableFileName)} client…");
-        var gameProcess = new ProcessStartInfo(gamePath)
+        var gameStartInfo = new ProcessStartInfo(gamePath)
         {
             WorkingDirectory = _installRoot,
             UseShellExecute = false
         };
         // The token and HWID hash reach the client through environment variables.
         // ProcessStartInfo.Environment only applies with UseShellExecute false.
-        gameProcess.Environment["TORVEVEX_ATTEST_TOKEN"] = ver.AttestationToken;
-        gameProcess.Environment["TORVEVEX_HWID_HASH"] = hwid;
-        using var launched = Process.Start(gameProcess)
+        gameStartInfo.Environment["TORVEVEX_ATTEST_TOKEN"] = attestation.AttestationToken;
+        gameStartInfo.Environment["TORVEVEX_HWID_HASH"] = hwid;
+        using var launched = Process.Start(gameStartInfo)
             ?? throw new InvalidOperationException("Failed to start the game client.");
         // The process id is recorded so later runs can find this client through SessionState.
         SessionState.BindGameProcess(_installRoot, launched.Id, gameExecutableFileName);
@@ -372,10 +372,6 @@ public sealed class LauncherWorkflow
                 if (PendingUpdates.IsLauncherFileName(targetName))
                 {
                     GuardProcess.TryStartPendingLauncherApplyWorker(_installRoot, _config);
-                }
-
-                if (PendingUpdates.IsLauncherFileName(targetName))
-                {
                     TryRelaunchAfterStagedLauncher();
                     return;
                 }
@@ -567,12 +563,7 @@ public sealed class LauncherWorkflow
                 throw new InvalidOperationException("Update hash mismatch for " + Path.GetFileName(destination) + ".");
             }
 
-            if (TryCommitDownloadedFile(tempPath, destination, targetName))
-            {
-                return true;
-            }
-
-            return false;
+            return TryCommitDownloadedFile(tempPath, destination, targetName);
         }
         catch (UnauthorizedAccessException) when (IsGuardTarget(targetName))
         {
@@ -644,7 +635,7 @@ public sealed class LauncherWorkflow
     /// </summary>
     private async Task StagePendingUpdateAsync(UpdateFileEntry file, string targetName, CancellationToken ct)
     {
-        var pendingDir = Path.Combine(_installRoot, ".torvevex-update", "pending");
+        var pendingDir = PendingLauncherUpdate.PendingDirectory(_installRoot);
         Directory.CreateDirectory(pendingDir);
         var stagedPath = Path.Combine(pendingDir, targetName);
 
@@ -679,18 +670,18 @@ public sealed class LauncherWorkflow
         return target switch
         {
             "launcher" => Path.GetFileName(Environment.ProcessPath ?? "LorneNex.exe"),
-            "launcher-apply" => "TorvevexLauncherApply.exe",
+            "launcher-apply" => GuardProcess.LauncherApplyExecutable,
             "guard" => _config.GuardExecutable,
             "standard-runtime" => string.IsNullOrWhiteSpace(_config.StandardGameExecutable)
-                ? "TorvevexLegendsClient-Standard.exe"
+                ? GameRuntimes.StandardExecutable
                 : _config.StandardGameExecutable,
             "stabilized-runtime" => string.IsNullOrWhiteSpace(_config.StabilizedGameExecutable)
-                ? "TorvevexLegendsClient-Stabilized.exe"
+                ? GameRuntimes.StabilizedExecutable
                 : _config.StabilizedGameExecutable,
             "runtime" => GameRuntimes.ResolveExecutable(_config),
-            "newuserform-swf" => "newuserform.swf",
-            "generated-code-swf" => "generatedCode.swf",
-            "generate-tournament-key-swf" => "generateTournamentKey.swf",
+            "newuserform-swf" => SidecarSwfs.NewuserformFileName,
+            "generated-code-swf" => SidecarSwfs.GeneratedCodeFileName,
+            "generate-tournament-key-swf" => SidecarSwfs.GenerateTournamentKeyFileName,
             _ => SidecarSwfs.FileNameForTarget(target) ?? string.Empty
         };
     }
@@ -719,7 +710,7 @@ public sealed class LauncherWorkflow
         psi.ArgumentList.Add("--hwid");
         psi.ArgumentList.Add(hwid ?? string.Empty);
         psi.ArgumentList.Add("--guard-build");
-        psi.ArgumentList.Add(_config.GuardBuild?.ToString() ?? string.Empty);
+        psi.ArgumentList.Add(_config.GuardBuild ?? string.Empty);
 
         using var started = Process.Start(psi);
         if (started == null)

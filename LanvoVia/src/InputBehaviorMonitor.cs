@@ -104,7 +104,7 @@ internal sealed class InputBehaviorMonitor
         string hwidHash,
         bool gameRunning,
         bool gameForeground,
-        string nearbyContext,
+        string context,
         CancellationToken ct)
     {
         List<(bool Injected, long TimeMs)> events;
@@ -125,7 +125,7 @@ internal sealed class InputBehaviorMonitor
         var injected = events.Count(e => e.Injected);
         if (injected > 0)
         {
-            await ReportAsync(api, hwidHash, InputProcessCorrelationMode.InjectedInput, "input.injected", $"count={injected}", gameForeground, gameIds, nearbyContext, ct)
+            await ReportAsync(api, hwidHash, InputProcessCorrelationMode.InjectedInput, "input.injected", $"count={injected}", gameForeground, gameIds, context, ct)
                 .ConfigureAwait(false);
         }
 
@@ -139,7 +139,7 @@ internal sealed class InputBehaviorMonitor
         var stdDev = Math.Sqrt(intervals.Average(i => (i - mean) * (i - mean)));
         if (stdDev < MaxAutomationStdDevMs)
         {
-            await ReportAsync(api, hwidHash, InputProcessCorrelationMode.AutomationTiming, "input.automation-timing", $"count={events.Count} meanIntervalMs={mean:0.##}", gameForeground, gameIds, nearbyContext, ct)
+            await ReportAsync(api, hwidHash, InputProcessCorrelationMode.AutomationTiming, "input.automation-timing", $"count={events.Count} meanIntervalMs={mean:0.##}", gameForeground, gameIds, context, ct)
                 .ConfigureAwait(false);
         }
     }
@@ -156,12 +156,12 @@ internal sealed class InputBehaviorMonitor
         string counts,
         bool gameForeground,
         int[] gameIds,
-        string nearbyContext,
+        string context,
         CancellationToken ct)
     {
         var correlation = GuardInjectProcessSnapshot.Capture(_config, _rules, gameForeground, gameIds, mode);
         var suspect = string.IsNullOrWhiteSpace(correlation?.PrimarySuspectProcessName) ? "none" : correlation!.PrimarySuspectProcessName;
-        await api.PostInputBehaviorAsync(hwidHash, eventType, $"{eventType} {counts} primarySuspect={suspect}", correlation, nearbyContext, ct)
+        await api.PostInputBehaviorAsync(hwidHash, eventType, $"{eventType} {counts} primarySuspect={suspect}", correlation, context, ct)
             .ConfigureAwait(false);
     }
 

@@ -13,7 +13,7 @@ internal static class Program
     private static async Task<int> Main(string[] args)
     {
         var options = GuardOptions.Parse(args);
-        // GuardProcess starts the guard so when TorvevexLauncherApply.exe is missing.
+        // GuardProcess starts the guard in this mode when TorvevexLauncherApply.exe is missing.
         if (options.ApplyPendingLauncherOnly)
         {
             return await PendingLauncherUpdate.ApplyWhenLauncherClosedAsync(options.InstallRoot).ConfigureAwait(false) ? 0 : 1;
@@ -184,8 +184,8 @@ internal sealed class GuardWorker
             {
                 try
                 {
-                    var snapshot = SessionState.TryRead(_options.InstallRoot);
-                    var attestationToken = snapshot?.AttestationToken ?? "";
+                    var session = SessionState.TryRead(_options.InstallRoot);
+                    var attestationToken = session?.AttestationToken ?? "";
                     var heartbeat = await _api.PostGuardHeartbeatAsync(_options.HwidHash, attestationToken, ct).ConfigureAwait(false);
                     if (!string.IsNullOrEmpty(heartbeat.WrapKey))
                     {
@@ -332,7 +332,7 @@ internal sealed class GuardWorker
                     return false;
                 }
             });
-            var nearbyContext = gameForeground ? "game-foreground" : "game-running";
+            var context = gameForeground ? "game-foreground" : "game-running";
             scanStats = scanStats with { GameForeground = gameForeground };
 
             _inputMonitor.SetGameProcesses(gameProcesses);
@@ -347,7 +347,7 @@ internal sealed class GuardWorker
             _inputMonitor.EnsureRunning();
             try
             {
-                await _inputMonitor.FlushReportsAsync(_api, _options.HwidHash, gameRunning, gameForeground, nearbyContext, ct)
+                await _inputMonitor.FlushReportsAsync(_api, _options.HwidHash, gameRunning, gameForeground, context, ct)
                     .ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -359,7 +359,7 @@ internal sealed class GuardWorker
                 gameProcesses,
                 gameRunning,
                 gameForeground,
-                nearbyContext,
+                context,
                 ct).ConfigureAwait(false);
 
             foreach (var process in Process.GetProcesses())
@@ -416,7 +416,7 @@ internal sealed class GuardWorker
                         path,
                         gameRunning,
                         gameForeground,
-                        nearbyContext,
+                        context,
                         ct).ConfigureAwait(false);
                     scanStats = reportOutcome switch
                     {
@@ -438,7 +438,7 @@ internal sealed class GuardWorker
                 }
             }
 
-            await _api.PostProcessScanSummaryAsync(_options.HwidHash, scanStats, nearbyContext, ct)
+            await _api.PostProcessScanSummaryAsync(_options.HwidHash, scanStats, context, ct)
                 .ConfigureAwait(false);
         }
         finally
@@ -456,7 +456,7 @@ internal sealed class GuardWorker
         List<Process> gameProcesses,
         bool gameRunning,
         bool gameForeground,
-        string nearbyContext,
+        string context,
         CancellationToken ct)
     {
         foreach (var process in gameProcesses)
@@ -487,7 +487,7 @@ internal sealed class GuardWorker
                     continue;
                 }
 
-                await _api.PostRuntimeIntegrityAsync(_options.HwidHash, snapshot, nearbyContext, ct).ConfigureAwait(false);
+                await _api.PostRuntimeIntegrityAsync(_options.HwidHash, snapshot, context, ct).ConfigureAwait(false);
                 _lastRuntimeIntegrityUtc = DateTime.UtcNow;
             }
             catch (Exception ex)
@@ -502,7 +502,7 @@ internal sealed class GuardWorker
         string path,
         bool gameRunning,
         bool gameForeground,
-        string nearbyContext,
+        string context,
         CancellationToken ct)
     {
         var snapshot = ProgramSnapshot.FromProcess(process, "review", gameRunning, gameForeground);
@@ -538,7 +538,7 @@ internal sealed class GuardWorker
         // is deduplicated separately.
         if (suppressBackgroundNoise)
         {
-            var observedOutcome = await ReportObservedIfNewAsync(snapshot, classification, nearbyContext, ct).ConfigureAwait(false);
+            var observedOutcome = await ReportObservedIfNewAsync(snapshot, classification, context, ct).ConfigureAwait(false);
             _reportedPids.Add(process.Id);
             return observedOutcome;
         }
@@ -561,7 +561,7 @@ internal sealed class GuardWorker
             }
         }
 
-        await _api.PostSuspiciousProcessAsync(_options.HwidHash, snapshot, classification, nearbyContext, ct).ConfigureAwait(false);
+        await _api.PostSuspiciousProcessAsync(_options.HwidHash, snapshot, classification, context, ct).ConfigureAwait(false);
         _reportedPids.Add(process.Id);
         return ProcessScanReportOutcome.Reported;
     }
@@ -569,7 +569,7 @@ internal sealed class GuardWorker
     private async Task<ProcessScanReportOutcome> ReportObservedIfNewAsync(
         ProgramSnapshot snapshot,
         ProcessThreatClassification classification,
-        string nearbyContext,
+        string context,
         CancellationToken ct)
     {
         if (!GuardProcessFilter.ShouldObserveSuppressedClassification(classification))
@@ -586,7 +586,7 @@ internal sealed class GuardWorker
             return ProcessScanReportOutcome.Suppressed;
         }
 
-        await _api.PostProcessObservedAsync(_options.HwidHash, snapshot, classification, nearbyContext, ct).ConfigureAwait(false);
+        await _api.PostProcessObservedAsync(_options.HwidHash, snapshot, classification, context, ct).ConfigureAwait(false);
         _observedProcessKeys.Add(key);
         return ProcessScanReportOutcome.Observed;
     }

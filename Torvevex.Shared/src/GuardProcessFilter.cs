@@ -12,7 +12,7 @@ public static class GuardProcessFilter
         "textinputhost", "searchapp", "systemsettings", "lockapp", "applicationframehost",
         "sihost", "taskhostw", "ctfmon", "runtimebroker", "dllhost", "widgetservice",
         "gamebar", "gamebarftserver", "smartscreen", "chxsmartscreen", "securityhealthsystray",
-        "shellexperiencehost", "svchost", "csrss", "smss", "wininit", "services", "lsass",
+        "svchost", "csrss", "smss", "wininit", "services", "lsass",
         "winlogon"
     };
 

@@ -92,7 +92,7 @@ public static class GuardInjectProcessSnapshot
                 }
 
                 var denied = rules.IsDenied(name);
-                var pathSignal = ProgramSnapshot.FromProcess(
+                var snapshot = ProgramSnapshot.FromProcess(
                     process,
                     mode == InputProcessCorrelationMode.AutomationTiming
                         ? "automation-correlation"
@@ -101,22 +101,22 @@ public static class GuardInjectProcessSnapshot
                     gameForeground);
                 // If the snapshot carries no path, the MainModule path read above is kept. Later
                 // dedupe and path tests depend on a non-empty path where one exists.
-                pathSignal.ProcessPath = string.IsNullOrWhiteSpace(pathSignal.ProcessPath) ? path : pathSignal.ProcessPath;
+                snapshot.ProcessPath = string.IsNullOrWhiteSpace(snapshot.ProcessPath) ? path : snapshot.ProcessPath;
                 // Torvevex's own processes are dropped here and again in PickPrimarySuspect, so
                 // neither the list nor the primary can name them.
-                if (TorvevexInstallStack.IsKnownProcessName(pathSignal.ProcessName))
+                if (TorvevexInstallStack.IsKnownProcessName(snapshot.ProcessName))
                 {
                     continue;
                 }
 
-                var classification = ProcessThreatClassifier.Classify(pathSignal);
+                var classification = ProcessThreatClassifier.Classify(snapshot);
                 var scriptHost = IsScriptHost(name);
-                var installCustom = TorvevexInstallStack.IsCustomToolInInstallFolder(pathSignal.ProcessName, pathSignal.ProcessPath);
+                var installCustom = TorvevexInstallStack.IsCustomToolInInstallFolder(snapshot.ProcessName, snapshot.ProcessPath);
                 var devTool = IsDevEnvironmentProcess(name, path);
 
                 // Denied names and unknown install-folder tools bypass every mode filter. See
                 // ShouldIncludeCandidate.
-                if (!ShouldIncludeCandidate(mode, denied, scriptHost, installCustom, devTool, classification, pathSignal.ProcessPath, config, rules, name, path))
+                if (!ShouldIncludeCandidate(mode, denied, scriptHost, installCustom, devTool, classification, snapshot.ProcessPath, config, rules, name, path))
                 {
                     continue;
                 }
@@ -132,8 +132,8 @@ public static class GuardInjectProcessSnapshot
 
                 candidates.Add(new CorrelatedProcessEntry
                 {
-                    ProcessName = pathSignal.ProcessName,
-                    ProcessPath = pathSignal.ProcessPath,
+                    ProcessName = snapshot.ProcessName,
+                    ProcessPath = snapshot.ProcessPath,
                     Pid = process.Id,
                     Denied = denied,
                     ScriptHost = scriptHost,

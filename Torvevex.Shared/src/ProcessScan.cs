@@ -15,7 +15,7 @@ namespace Torvevex.Shared
             // process found under two names from appearing twice.
             foreach (var exeName in EnumerateRuntimeExecutables(config))
             {
-                var processName = System.IO.Path.GetFileNameWithoutExtension(exeName);
+                var processName = Path.GetFileNameWithoutExtension(exeName);
                 if (string.IsNullOrWhiteSpace(processName))
                 {
                     continue;
@@ -57,8 +57,8 @@ namespace Torvevex.Shared
                 config.GameExecutable,
                 config.StandardGameExecutable,
                 config.StabilizedGameExecutable,
-                "TorvevexLegendsClient-Standard.exe",
-                "TorvevexLegendsClient-Stabilized.exe"
+                GameRuntimes.StandardExecutable,
+                GameRuntimes.StabilizedExecutable
             };
 
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

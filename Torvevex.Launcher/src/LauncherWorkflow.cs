@@ -679,9 +679,6 @@ public sealed class LauncherWorkflow
                 ? GameRuntimes.StabilizedExecutable
                 : _config.StabilizedGameExecutable,
             "runtime" => GameRuntimes.ResolveExecutable(_config),
-            "newuserform-swf" => SidecarSwfs.NewuserformFileName,
-            "generated-code-swf" => SidecarSwfs.GeneratedCodeFileName,
-            "generate-tournament-key-swf" => SidecarSwfs.GenerateTournamentKeyFileName,
             _ => SidecarSwfs.FileNameForTarget(target) ?? string.Empty
         };
     }
